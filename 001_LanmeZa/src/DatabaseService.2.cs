@@ -432,7 +432,7 @@ internal sealed partial class DatabaseService
             return _cachedRecords;
         }
 
-        var intakeRecords = ReadIntakeRecords();
+        var intakeRecords = GetIntakeRecords();
         var handoverRecords = ReadHandoverRecords();
         // When several intake rows share a job number (case-insensitive), only the one with the
         // latest SortDate is kept; handover rows are reduced the same way.

@@ -49,6 +49,11 @@ internal sealed partial class DatabaseService
             Wystawil = record.Wystawil,
             SortDate = record.SortDate,
             ReminderPending = record.ReminderPending,
+            FollowUpReminderPending = record.FollowUpReminderPending,
+            CustomReminderPending = record.CustomReminderPending,
+            CustomReminderCompleted = record.CustomReminderCompleted,
+            CustomReminderAtIso = record.CustomReminderAtIso,
+            CustomReminderText = record.CustomReminderText,
             ReminderDueText = record.ReminderDueText,
             ReminderEnabled = record.ReminderEnabled,
             IntakeEdited = record.IntakeEdited,
@@ -67,7 +72,7 @@ internal sealed partial class DatabaseService
     /// </summary>
     private string ResolveExistingIntakePath(string numerZlecenia)
     {
-        return ReadIntakeRecords()
+        return GetIntakeRecords()
             .Where(record => string.Equals(record.NumerZlecenia, numerZlecenia, StringComparison.OrdinalIgnoreCase))
             .OrderByDescending(record => record.SortDate)
             .Select(record => record.FilePath)

@@ -291,7 +291,7 @@ internal sealed partial class DatabaseService
 
     public DashboardResponse GetDashboard(UserSummary currentUser)
     {
-        var records = GetRecords();
+        var records = GetRecords(null);
         var inventory = GetInventory();
         var calendarItems = GetCalendarItems(currentUser);
         var today = DateTime.Now.Date;

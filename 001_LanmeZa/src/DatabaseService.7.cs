@@ -72,4 +72,53 @@ internal sealed partial class DatabaseService
             }
         }
     }
+
+    /// <summary>
+    /// The twin of GetIntakeRecords for handover files, whose root is "protokol_oddania".
+    /// </summary>
+    private IEnumerable<HandoverRecord> ReadHandoverRecords()
+    {
+        foreach (var filePath in Directory.GetFiles(_handoverDirectory, "*.xml", SearchOption.TopDirectoryOnly))
+        {
+            HandoverRecord? record = null;
+
+            try
+            {
+                var document = XDocument.Load(filePath);
+                if (!string.Equals(document.Root?.Name.LocalName, "protokol_oddania", StringComparison.OrdinalIgnoreCase))
+                {
+                    continue;
+                }
+
+                var dataZakonczenia = GetValue(document.Root, "data_zakonczenia");
+                record = new HandoverRecord
+                {
+                    FilePath = filePath,
+                    NumerZlecenia = GetValue(document.Root, "numer_zlecenia"),
+                    Klient = GetValue(document.Root, "klient"),
+                    TypKlienta = GetValue(document.Root, "typ_klienta"),
+                    NipKlienta = GetValue(document.Root, "nip_klienta"),
+                    Telefon = GetValue(document.Root, "telefon"),
+                    Email = GetValue(document.Root, "email"),
+                    TypSprzetu = GetValue(document.Root, "typ_sprzetu"),
+                    Gwarancja = GetValue(document.Root, "gwarancja"),
+                    ZakresPrac = GetValue(document.Root, "zakres_prac"),
+                    PickupWithoutRepair = ParseBool(GetValue(document.Root, "odbior_bez_naprawy")),
+                    RepairRefusalReason = GetValue(document.Root, "powod_odmowy_naprawy"),
+                    Wystawil = GetValue(document.Root, "wystawil"),
+                    DataZakonczenia = dataZakonczenia,
+                    SortDate = ParseDate(dataZakonczenia) ?? File.GetLastWriteTime(filePath)
+                };
+            }
+            catch
+            {
+                continue;
+            }
+
+            if (record is not null && !string.IsNullOrWhiteSpace(record.NumerZlecenia))
+            {
+                yield return record;
+            }
+        }
+    }
 }

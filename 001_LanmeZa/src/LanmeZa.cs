@@ -180,3 +180,31 @@ internal sealed record InventoryConsumeRequest(
     string Note);
 
 internal sealed record InventoryDeleteRequest(string ItemId);
+
+internal sealed class InventoryItemSaveRequest
+{
+    public string Id { get; set; } = "";
+    public string Name { get; set; } = "";
+    public string Code { get; set; } = "";
+    public string Category { get; set; } = "";
+    public string Unit { get; set; } = "szt.";
+    public decimal Quantity { get; set; }
+    public decimal MinQuantity { get; set; }
+    public decimal NetPrice { get; set; }
+    public decimal GrossPrice { get; set; }
+    public decimal VatRate { get; set; } = 23m;
+    public decimal SalePrice { get; set; }
+}
+
+internal sealed class InventoryMovement
+{
+    public string Id { get; set; } = "";
+    public string ItemId { get; set; } = "";
+    public string ItemName { get; set; } = "";
+    public string AtIso { get; set; } = "";
+    public string User { get; set; } = "";
+    public string Type { get; set; } = "";
+    public decimal Quantity { get; set; }
+    public string NumerZlecenia { get; set; } = "";
+    public string Note { get; set; } = "";
+}

@@ -1,0 +1,11 @@
+namespace LanmeZa;
+
+/// <summary>
+/// API routes for stock, goods, purchase invoices and printed documents.
+/// </summary>
+internal sealed partial class StaticFileServer
+{
+    private void MapInventoryRoutes()
+    {
+    }
+}

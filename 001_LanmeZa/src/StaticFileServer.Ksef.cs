@@ -1,0 +1,11 @@
+namespace LanmeZa;
+
+/// <summary>
+/// API routes for KSeF purchase invoice import.
+/// </summary>
+internal sealed partial class StaticFileServer
+{
+    private void MapKsefRoutes()
+    {
+    }
+}

@@ -1,0 +1,11 @@
+namespace LanmeZa;
+
+/// <summary>
+/// API routes for intake, records, handover and their printouts.
+/// </summary>
+internal sealed partial class StaticFileServer
+{
+    private void MapRecordRoutes()
+    {
+    }
+}
