@@ -120,23 +120,17 @@ internal sealed partial class StaticFileServer : IDisposable
 
     private static async Task<ApiRequest?> ReadRequestAsync(NetworkStream stream)
     {
-        var buffer = new MemoryStream();
-        var chunk = new byte[8192];
-        var headerEnd = -1;
-        while (headerEnd < 0)
+        var raw = new MemoryStream();
+        int headerEnd;
+        while ((headerEnd = raw.GetBuffer().AsSpan(0, (int)raw.Length).IndexOf("\r\n\r\n"u8)) < 0)
         {
-            var read = await stream.ReadAsync(chunk);
-            if (read == 0 || buffer.Length > MaxHeaderBytes)
+            if (raw.Length > MaxHeaderBytes || !await ReadMoreAsync(stream, raw))
             {
                 return null;
             }
-
-            buffer.Write(chunk, 0, read);
-            headerEnd = buffer.GetBuffer().AsSpan(0, (int)buffer.Length).IndexOf("\r\n\r\n"u8);
         }
 
-        var data = buffer.GetBuffer();
-        var lines = Encoding.ASCII.GetString(data, 0, headerEnd).Split("\r\n");
+        var lines = Encoding.ASCII.GetString(raw.GetBuffer(), 0, headerEnd).Split("\r\n");
         var requestLine = lines[0].Split(' ');
         if (requestLine.Length < 2)
         {
@@ -153,26 +147,47 @@ internal sealed partial class StaticFileServer : IDisposable
             }
         }
 
-        var contentLength = headers.TryGetValue("Content-Length", out var lengthText) && int.TryParse(lengthText, out var length) ? length : 0;
-        if (contentLength < 0 || contentLength > MaxBodyBytes)
+        var body = new MemoryStream();
+        var position = headerEnd + 4;
+        if (headers.TryGetValue("Transfer-Encoding", out var encoding) && encoding.Contains("chunked", StringComparison.OrdinalIgnoreCase))
         {
-            return null;
-        }
+            // Each chunk is its size in hex on a line, the data and CRLF; a size of 0 ends the body.
+            while (true)
+            {
+                int lineEnd;
+                while ((lineEnd = raw.GetBuffer().AsSpan(position, (int)raw.Length - position).IndexOf("\r\n"u8)) < 0)
+                {
+                    if (!await ReadMoreAsync(stream, raw))
+                    {
+                        return null;
+                    }
+                }
 
-        var body = new byte[contentLength];
-        var bodyStart = headerEnd + 4;
-        var alreadyRead = Math.Min(contentLength, (int)buffer.Length - bodyStart);
-        Array.Copy(data, bodyStart, body, 0, alreadyRead);
-        var offset = alreadyRead;
-        while (offset < contentLength)
+                var size = Convert.ToInt32(Encoding.ASCII.GetString(raw.GetBuffer(), position, lineEnd).Split(';')[0].Trim(), 16);
+                position += lineEnd + 2;
+                if (size == 0)
+                {
+                    break;
+                }
+
+                if (body.Length + size > MaxBodyBytes || !await ReadAtLeastAsync(stream, raw, position + size + 2))
+                {
+                    return null;
+                }
+
+                body.Write(raw.GetBuffer(), position, size);
+                position += size + 2;
+            }
+        }
+        else
         {
-            var read = await stream.ReadAsync(body.AsMemory(offset));
-            if (read == 0)
+            var contentLength = headers.TryGetValue("Content-Length", out var lengthText) && int.TryParse(lengthText, out var length) ? length : 0;
+            if (contentLength < 0 || contentLength > MaxBodyBytes || !await ReadAtLeastAsync(stream, raw, position + contentLength))
             {
                 return null;
             }
 
-            offset += read;
+            body.Write(raw.GetBuffer(), position, contentLength);
         }
 
         var target = requestLine[1];
@@ -193,8 +208,29 @@ internal sealed partial class StaticFileServer : IDisposable
             Path = Uri.UnescapeDataString(queryStart >= 0 ? target[..queryStart] : target),
             Query = query,
             Headers = headers,
-            Body = Encoding.UTF8.GetString(body)
+            Body = Encoding.UTF8.GetString(body.GetBuffer(), 0, (int)body.Length)
         };
+    }
+
+    private static async Task<bool> ReadMoreAsync(NetworkStream stream, MemoryStream raw)
+    {
+        var chunk = new byte[16384];
+        var read = await stream.ReadAsync(chunk);
+        raw.Write(chunk, 0, read);
+        return read > 0;
+    }
+
+    private static async Task<bool> ReadAtLeastAsync(NetworkStream stream, MemoryStream raw, long length)
+    {
+        while (raw.Length < length)
+        {
+            if (!await ReadMoreAsync(stream, raw))
+            {
+                return false;
+            }
+        }
+
+        return true;
     }
 
     private static async Task WriteResponseAsync(NetworkStream stream, HttpReply reply)
