@@ -38,9 +38,9 @@ internal static class Program
         try
         {
             InstallerEngine.Install(options, (message, percent) => Console.WriteLine("[" + percent.ToString().PadLeft(3) + "%] " + message));
-            if (options.RunAfterInstall)
+            string executable = Path.Combine(options.InstallDirectory, "Sydelin.exe");
+            if (options.RunAfterInstall && File.Exists(executable))
             {
-                string executable = Path.Combine(options.InstallDirectory, "Sydelin.exe");
                 Process.Start(new ProcessStartInfo(executable) { WorkingDirectory = options.InstallDirectory, UseShellExecute = true });
             }
             return 0;
