@@ -3,6 +3,7 @@ using System.IO;
 using System.IO.Compression;
 using System.Security.Cryptography;
 using System.Text.Json;
+using System.Text.Json.Nodes;
 
 namespace LanmeZa;
 
@@ -268,6 +269,67 @@ internal sealed partial class DatabaseService
         // The form id is sanitized before being used as a file name, so two ids that sanitize to
         // the same name share one entries file.
         return Path.Combine(_customFormEntriesDirectory, SanitizeFileName(formId) + ".json");
+    }
+
+    /// <summary>
+    /// The posted properties (names matched ignoring case) are laid over the stored settings, so
+    /// whatever the page does not send is kept; the date and path of the last automatic backup
+    /// never come from the page.
+    /// </summary>
+    public ProgramSettings SaveSettings(JsonObject posted)
+    {
+        lock (_syncRoot)
+        {
+            var merged = JsonSerializer.SerializeToNode(LoadSettingsInternal(), JsonOptions)!.AsObject();
+            foreach (var (name, value) in posted)
+            {
+                var key = merged.Select(property => property.Key).FirstOrDefault(stored => string.Equals(stored, name, StringComparison.OrdinalIgnoreCase));
+                if (key is not null and not "lastAutoBackupAtIso" and not "lastAutoBackupPath")
+                {
+                    merged[key] = value?.DeepClone();
+                }
+            }
+
+            ProgramSettings settings;
+            try
+            {
+                settings = merged.Deserialize<ProgramSettings>(JsonOptions) ?? throw new ArgumentException("Brak danych ustawień.");
+            }
+            catch (JsonException)
+            {
+                throw new ArgumentException("Nieprawidłowe dane ustawień.");
+            }
+
+            settings = NormalizeSettings(settings);
+            SaveJson(_settingsPath, settings);
+            return settings;
+        }
+    }
+
+    /// <summary>
+    /// Stores the contract and warranty texts in the settings; a blank text goes back to its
+    /// default.
+    /// </summary>
+    public ProgramSettings SaveDocumentTemplates(DocumentTemplatesRequest request)
+    {
+        if (request.WarrantyDefaultPeriodMonths < 0)
+        {
+            throw new ArgumentException("Okres gwarancji nie może być ujemny.");
+        }
+
+        lock (_syncRoot)
+        {
+            var defaults = new ProgramSettings();
+            var settings = LoadSettingsInternal();
+            settings.ContractPrintTitle = string.IsNullOrWhiteSpace(request.ContractPrintTitle) ? defaults.ContractPrintTitle : request.ContractPrintTitle.Trim();
+            settings.ContractDefaultTerms = string.IsNullOrWhiteSpace(request.ContractDefaultTerms) ? defaults.ContractDefaultTerms : request.ContractDefaultTerms.Trim();
+            settings.ContractConfirmationText = string.IsNullOrWhiteSpace(request.ContractConfirmationText) ? defaults.ContractConfirmationText : request.ContractConfirmationText.Trim();
+            settings.WarrantyPrintTitle = string.IsNullOrWhiteSpace(request.WarrantyPrintTitle) ? defaults.WarrantyPrintTitle : request.WarrantyPrintTitle.Trim();
+            settings.WarrantyDefaultTerms = string.IsNullOrWhiteSpace(request.WarrantyDefaultTerms) ? defaults.WarrantyDefaultTerms : request.WarrantyDefaultTerms.Trim();
+            settings.WarrantyDefaultPeriodMonths = request.WarrantyDefaultPeriodMonths;
+            SaveJson(_settingsPath, settings);
+            return settings;
+        }
     }
 
     private static ProgramSettings NormalizeSettings(ProgramSettings settings)

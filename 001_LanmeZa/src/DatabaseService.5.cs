@@ -1,6 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 
 namespace LanmeZa;
 
@@ -123,6 +126,101 @@ internal sealed partial class DatabaseService
 
             rateLimit.RetryUntilUtcIso = checkpoint.RetryUntilUtcIso;
             SaveJson(_ksefInvoiceSyncPath, checkpoints);
+        }
+    }
+
+    /// <summary>
+    /// Keeps the KSeF certificate files in KSeF/ of the app data root, outside the database
+    /// folder, so backups never carry the private key. An empty field keeps the stored file; the
+    /// certificate, key and password that result must open together before anything is written.
+    /// </summary>
+    public ApiMessageResponse SaveKsefCertificate(KsefCertificateSaveRequest request)
+    {
+        var certificatePem = request.CertificatePem?.Trim() ?? string.Empty;
+        var privateKeyPem = request.PrivateKeyPem?.Trim() ?? string.Empty;
+        var password = request.Password ?? string.Empty;
+        var offlineCertificatePem = request.OfflineCertificatePem?.Trim() ?? string.Empty;
+        if (certificatePem.Length == 0 && privateKeyPem.Length == 0 && password.Length == 0 && offlineCertificatePem.Length == 0)
+        {
+            throw new ArgumentException("Wybierz certyfikat i klucz prywatny KSeF albo certyfikat offline.");
+        }
+
+        var directory = Path.Combine(_appDataRoot, "KSeF");
+        lock (_syncRoot)
+        {
+            string Stored(string name) => File.Exists(Path.Combine(directory, name)) ? File.ReadAllText(Path.Combine(directory, name)) : string.Empty;
+            var message = "Zapisano certyfikat offline KSeF.";
+            if (certificatePem.Length > 0 || privateKeyPem.Length > 0 || password.Length > 0)
+            {
+                certificatePem = certificatePem.Length > 0 ? certificatePem : Stored("Uwierzytelnianie.crt");
+                // A new key comes with its own password (none when left empty); a new certificate
+                // alone keeps the stored key and password.
+                password = password.Length > 0 || privateKeyPem.Length > 0 ? password : Stored("Uwierzytelnianie.haslo");
+                privateKeyPem = privateKeyPem.Length > 0 ? privateKeyPem : Stored("Uwierzytelnianie.key");
+                using var certificate = CreateKsefCertificate(certificatePem, privateKeyPem, password);
+                Directory.CreateDirectory(directory);
+                File.WriteAllText(Path.Combine(directory, "Uwierzytelnianie.crt"), certificatePem);
+                File.WriteAllText(Path.Combine(directory, "Uwierzytelnianie.key"), privateKeyPem);
+                File.WriteAllText(Path.Combine(directory, "Uwierzytelnianie.haslo"), password);
+                message = $"Zapisano certyfikat KSeF: {certificate.GetNameInfo(X509NameType.SimpleName, false)}, ważny do {certificate.NotAfter:dd.MM.yyyy}.";
+            }
+
+            if (offlineCertificatePem.Length > 0)
+            {
+                try
+                {
+                    using var offline = X509Certificate2.CreateFromPem(offlineCertificatePem);
+                }
+                catch (CryptographicException)
+                {
+                    throw new ArgumentException("Plik certyfikatu offline KSeF jest nieprawidłowy.");
+                }
+
+                Directory.CreateDirectory(directory);
+                File.WriteAllText(Path.Combine(directory, "Offline.crt"), offlineCertificatePem);
+            }
+
+            return new ApiMessageResponse(message);
+        }
+    }
+
+    /// <summary>
+    /// The saved authentication certificate with its private key, for signing the KSeF login.
+    /// </summary>
+    public X509Certificate2 LoadKsefCertificate()
+    {
+        var directory = Path.Combine(_appDataRoot, "KSeF");
+        lock (_syncRoot)
+        {
+            if (!File.Exists(Path.Combine(directory, "Uwierzytelnianie.crt")) || !File.Exists(Path.Combine(directory, "Uwierzytelnianie.key")))
+            {
+                throw new ArgumentException("Najpierw zapisz certyfikat i klucz prywatny KSeF.");
+            }
+
+            var passwordPath = Path.Combine(directory, "Uwierzytelnianie.haslo");
+            return CreateKsefCertificate(
+                File.ReadAllText(Path.Combine(directory, "Uwierzytelnianie.crt")),
+                File.ReadAllText(Path.Combine(directory, "Uwierzytelnianie.key")),
+                File.Exists(passwordPath) ? File.ReadAllText(passwordPath) : string.Empty);
+        }
+    }
+
+    private static X509Certificate2 CreateKsefCertificate(string certificatePem, string privateKeyPem, string password)
+    {
+        if (string.IsNullOrWhiteSpace(certificatePem) || string.IsNullOrWhiteSpace(privateKeyPem))
+        {
+            throw new ArgumentException("Wybierz oba pliki: certyfikat (.crt) i klucz prywatny (.key).");
+        }
+
+        try
+        {
+            return privateKeyPem.Contains("ENCRYPTED PRIVATE KEY", StringComparison.Ordinal)
+                ? X509Certificate2.CreateFromEncryptedPem(certificatePem, privateKeyPem, password)
+                : X509Certificate2.CreateFromPem(certificatePem, privateKeyPem);
+        }
+        catch (CryptographicException)
+        {
+            throw new ArgumentException("Certyfikat, klucz prywatny i hasło KSeF nie pasują do siebie albo pliki są uszkodzone.");
         }
     }
 

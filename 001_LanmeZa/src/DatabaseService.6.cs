@@ -457,6 +457,74 @@ internal sealed partial class DatabaseService
         }
     }
 
+    /// <summary>
+    /// Adds an item to the user's own calendar (under a new id when none is given) or changes the
+    /// item with the given id; an id that is not in this user's file is refused.
+    /// </summary>
+    public CalendarItem SaveCalendarItem(CalendarItemSaveRequest request, UserSummary currentUser)
+    {
+        if (string.IsNullOrWhiteSpace(request.Title))
+        {
+            throw new ArgumentException("Podaj tytuł wpisu kalendarza.");
+        }
+
+        // The date is kept as sent, but it must read the way GetCalendarItems and the dashboard
+        // read it.
+        if (ParseIsoDate(request.DateIso) is null)
+        {
+            throw new ArgumentException("Podaj prawidłową datę wpisu kalendarza.");
+        }
+
+        lock (_syncRoot)
+        {
+            var path = GetUserCalendarPath(currentUser);
+            EnsureLegacyCalendarAssignedToAdmin(currentUser, path);
+            var items = LoadJson<List<CalendarItem>>(path) ?? [];
+            CalendarItem? item;
+            if (string.IsNullOrWhiteSpace(request.Id))
+            {
+                item = new CalendarItem { Id = Guid.NewGuid().ToString("N") };
+                items.Add(item);
+            }
+            else
+            {
+                item = items.FirstOrDefault(candidate => string.Equals(candidate.Id, request.Id.Trim(), StringComparison.OrdinalIgnoreCase))
+                       ?? throw new ArgumentException("Nie znaleziono wpisu kalendarza.");
+            }
+
+            item.NumerZlecenia = request.NumerZlecenia?.Trim() ?? string.Empty;
+            item.Type = request.Type?.Trim() ?? string.Empty;
+            item.Title = request.Title.Trim();
+            item.DateIso = request.DateIso.Trim();
+            item.Note = request.Note?.Trim() ?? string.Empty;
+            item.Done = request.Done;
+            SaveJson(path, items);
+            return item;
+        }
+    }
+
+    /// <summary>
+    /// Deletes an item from the user's own calendar file only, so another user's item is never
+    /// reached: its id is simply not found here.
+    /// </summary>
+    public ApiMessageResponse DeleteCalendarItem(CalendarDeleteRequest request, UserSummary currentUser)
+    {
+        lock (_syncRoot)
+        {
+            var path = GetUserCalendarPath(currentUser);
+            EnsureLegacyCalendarAssignedToAdmin(currentUser, path);
+            var items = LoadJson<List<CalendarItem>>(path) ?? [];
+            if (string.IsNullOrWhiteSpace(request.Id)
+                || items.RemoveAll(item => string.Equals(item.Id, request.Id.Trim(), StringComparison.OrdinalIgnoreCase)) == 0)
+            {
+                throw new ArgumentException("Nie znaleziono wpisu kalendarza.");
+            }
+
+            SaveJson(path, items);
+            return new ApiMessageResponse("Wpis kalendarza został usunięty.");
+        }
+    }
+
     private void CreateBackupArchive(string archivePath, UserSummary currentUser)
     {
         // Administrators get the whole database directory, including every user's private files.
