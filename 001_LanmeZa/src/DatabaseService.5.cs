@@ -224,7 +224,7 @@ internal sealed partial class DatabaseService
         }
     }
 
-    private static string FormatKsefWait(TimeSpan wait)
+    internal static string FormatKsefWait(TimeSpan wait)
     {
         // The wait is always rounded up to a whole unit. For example, 61 minutes shows as "2
         // godz." and 90 seconds as "2 min". Under one second it still shows "1 sek.".

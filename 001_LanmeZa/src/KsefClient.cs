@@ -344,7 +344,7 @@ internal sealed class KsefClient
             {
                 var retryAfter = response.Headers.RetryAfter?.Delta ?? response.Headers.RetryAfter?.Date - DateTimeOffset.UtcNow;
                 throw new KsefRateLimitException(
-                    $"KSeF ogranicza liczbę żądań. Pobieranie będzie można wznowić za {FormatWait(retryAfter ?? DefaultRetryAfter)}. Zapisany postęp zostanie zachowany.",
+                    $"KSeF ogranicza liczbę żądań. Pobieranie będzie można wznowić za {DatabaseService.FormatKsefWait(retryAfter ?? DefaultRetryAfter)}. Zapisany postęp zostanie zachowany.",
                     retryAfter);
             }
 
@@ -389,12 +389,5 @@ internal sealed class KsefClient
         {
             return null;
         }
-    }
-
-    private static string FormatWait(TimeSpan wait)
-    {
-        return wait.TotalMinutes >= 1
-            ? Math.Ceiling(wait.TotalMinutes).ToString(CultureInfo.InvariantCulture) + " min"
-            : Math.Max(1, (int)Math.Ceiling(wait.TotalSeconds)).ToString(CultureInfo.InvariantCulture) + " sek.";
     }
 }

@@ -150,12 +150,7 @@ public sealed class InventoryTests
         Assert.Single(await host.GetOk<List<FinancialDocument>>("documents"));
 
         // An expired trial takes CanUseInventory away, so even the lists are refused.
-        File.WriteAllText(Path.Combine(host.AppDataRoot, "License", "trial.json"), JsonSerializer.Serialize(new
-        {
-            deviceHash = LicenseService.GetDeviceHash(),
-            startedAtUtc = DateTime.UtcNow.AddDays(-40).ToString("O"),
-            trialUntilUtc = DateTime.UtcNow.AddDays(-10).ToString("O")
-        }));
+        host.ExpireTrial();
         Assert.False(host.License.GetStatus().CanUseInventory);
         foreach (var route in new[] { "inventory", "inventory/movements", "goods", "purchase-invoices" })
         {

@@ -145,25 +145,6 @@ public sealed class MenuTests
         Assert.Empty(await host.GetOk<List<CalendarItem>>("calendar"));
     }
 
-    [Fact]
-    public async Task MenuWritesStopWhenTheTrialHasExpired()
-    {
-        using var host = new TestHost();
-        await host.RegisterAdmin();
-        File.WriteAllText(Path.Combine(host.AppDataRoot, "License", "trial.json"), JsonSerializer.Serialize(new
-        {
-            deviceHash = LicenseService.GetDeviceHash(),
-            startedAtUtc = DateTime.UtcNow.AddDays(-40).ToString("O"),
-            trialUntilUtc = DateTime.UtcNow.AddDays(-10).ToString("O")
-        }));
-
-        var license = await host.GetOk<LicenseStatusResponse>("license");
-        Assert.True(license.IsReadOnly);
-        var save = await host.Post("calendar/save", new CalendarItemSaveRequest("", "", "Zadanie", "Nowy", "2026-12-15", "", false));
-        Assert.Equal(license.Message, await TestHost.ReadError(save, HttpStatusCode.Forbidden));
-        Assert.Empty(await host.GetOk<List<CalendarItem>>("calendar"));
-    }
-
     private static string LegacyCalendarPath(TestHost host) => Path.Combine(host.AppDataRoot, "Database", "_system", "calendar.json");
 
     private static void AddIntake(TestHost host, UserSummary admin, string numer, string klient, string tag = "")

@@ -1,5 +1,4 @@
 using System.Net;
-using System.Text.Json;
 using LanmeZa;
 
 namespace Sydelin.Tests;
@@ -170,12 +169,7 @@ public sealed class RecordTests
         await host.RegisterAdmin();
         await host.PostOk<SaveResponse>("records/intake", Intake("Z1"));
 
-        File.WriteAllText(Path.Combine(host.AppDataRoot, "License", "trial.json"), JsonSerializer.Serialize(new
-        {
-            deviceHash = LicenseService.GetDeviceHash(),
-            startedAtUtc = DateTime.UtcNow.AddDays(-40).ToString("O"),
-            trialUntilUtc = DateTime.UtcNow.AddDays(-10).ToString("O")
-        }));
+        host.ExpireTrial();
 
         var refusal = await TestHost.ReadError(await host.Post("records/intake", Intake("Z2")), HttpStatusCode.Forbidden);
         Assert.Contains("okres próbny wygasł", refusal);

@@ -90,6 +90,19 @@ internal sealed class TestHost : IDisposable
         return client;
     }
 
+    /// <summary>
+    /// Makes the 30-day trial of this app data folder end ten days ago.
+    /// </summary>
+    public void ExpireTrial()
+    {
+        File.WriteAllText(Path.Combine(AppDataRoot, "License", "trial.json"), JsonSerializer.Serialize(new
+        {
+            deviceHash = LicenseService.GetDeviceHash(),
+            startedAtUtc = DateTime.UtcNow.AddDays(-40).ToString("O"),
+            trialUntilUtc = DateTime.UtcNow.AddDays(-10).ToString("O")
+        }));
+    }
+
     public void Dispose()
     {
         Client.Dispose();
