@@ -94,11 +94,16 @@ internal sealed partial class DatabaseService
     }
 
     /// <summary>
-    /// Only creates files that are missing, so existing data is never overwritten. The settings
-    /// file is seeded from installer defaults when they are present.
+    /// Only creates folders and files that are missing, so existing data is never overwritten. The
+    /// settings file is seeded from installer defaults when they are present.
     /// </summary>
     private void EnsureDefaults()
     {
+        foreach (var directory in new[] { _systemDirectory, _intakeDirectory, _handoverDirectory, _metadataDirectory, _customFormEntriesDirectory })
+        {
+            Directory.CreateDirectory(directory);
+        }
+
         if (!File.Exists(_settingsPath))
         {
             SaveJson(_settingsPath, NormalizeSettings(LoadInstallerDefaults() ?? new ProgramSettings()));

@@ -98,6 +98,37 @@ public sealed class SettingsTests
     }
 
     [Fact]
+    public async Task RestoreOfANonAdministratorsBackupLeavesEveryPageReadable()
+    {
+        using var host = new TestHost();
+        await host.RegisterAdmin();
+        var jan = await host.LoginAsNewUser("jan", canManageBackups: true);
+        await host.PostOk<System.Text.Json.JsonElement>("records/intake", new IntakeSaveRequest { NumerZlecenia = "Z1", Klient = "Anna Nowak", DataPrzyjecia = "2026-12-10", DataPlik = "2026-12-10", Typ = "Laptop" });
+        var backup = await host.PostOk<BackupExportResponse>("backup/export", new { }, jan);
+
+        await host.PostOk<ApiMessageResponse>("backup/import", new BackupImportRequest("kopia.zip", Convert.ToBase64String(File.ReadAllBytes(backup.FilePath))), jan);
+        foreach (var route in new[] { "dashboard", "app-info", "reminders" })
+        {
+            await TestHost.ReadOk<object>(await jan.GetAsync("api/" + route));
+        }
+
+        Assert.Equal("Z1", Assert.Single(await host.GetOk<List<ServiceRecordSummary>>("records", jan)).NumerZlecenia);
+    }
+
+    [Fact]
+    public async Task BackupNowToAFolderThatCannotBeWrittenAnswersAnError()
+    {
+        using var host = new TestHost();
+        await host.RegisterAdmin();
+        var file = Path.Combine(host.AppDataRoot, "plik");
+        File.WriteAllText(file, string.Empty);
+        await host.PostOk<ProgramSettings>("settings/save", new { backupTargetPath = Path.Combine(file, "kopie") });
+
+        var message = await TestHost.ReadError(await host.Post("backup/export", new { }), HttpStatusCode.InternalServerError);
+        Assert.StartsWith("Nie wykonano kopii zapasowej", message);
+    }
+
+    [Fact]
     public async Task ScheduledStartBackupIsMadeOnceADayAndSkippedOnClose()
     {
         using var host = new TestHost();
