@@ -55,6 +55,7 @@ namespace LanmeZa
         public string Model { get; init; } = "";
         public string NumerSeryjny { get; init; } = "";
         public string Gwarancja { get; init; } = "";
+        public string GwarancjaPrzyjecia { get; init; } = "";
         public string StanWizualny { get; init; } = "";
         public string Opakowanie { get; init; } = "";
         public string Akcesoria { get; init; } = "";

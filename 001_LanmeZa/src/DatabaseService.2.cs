@@ -238,6 +238,7 @@ internal sealed partial class DatabaseService
             Model = model,
             NumerSeryjny = serialNumber,
             Gwarancja = warranty,
+            GwarancjaPrzyjecia = intake?.Gwarancja ?? string.Empty,
             StanWizualny = visualState,
             Opakowanie = packaging,
             Akcesoria = accessories,

@@ -31,6 +31,7 @@ internal sealed partial class DatabaseService
             Model = record.Model,
             NumerSeryjny = record.NumerSeryjny,
             Gwarancja = record.Gwarancja,
+            GwarancjaPrzyjecia = record.GwarancjaPrzyjecia,
             StanWizualny = record.StanWizualny,
             Opakowanie = record.Opakowanie,
             Akcesoria = record.Akcesoria,

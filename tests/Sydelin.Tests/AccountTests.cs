@@ -54,8 +54,9 @@ public sealed class AccountTests
             "Kolor?", "zielony", true, false, false, false));
         Assert.True(created.CanManageInventory && !created.CanManageBackups && created.HasSecurityQuestion);
 
+        // The users page sends the stored question back with an empty answer.
         await host.PostOk<UserSummary>("users/save", new UserSaveRequest(created.Id, "jan", "Jan Nowak", string.Empty, false, true,
-            string.Empty, string.Empty, false, true, false, false));
+            "Kolor?", string.Empty, false, true, false, false));
         var users = await host.GetOk<List<UserSummary>>("users");
         var edited = Assert.Single(users, user => user.Id == created.Id);
         Assert.Equal("Jan Nowak", edited.DisplayName);
@@ -63,6 +64,7 @@ public sealed class AccountTests
         Assert.DoesNotContain("Hash", await host.Client.GetStringAsync("api/users"));
         // An empty password kept the old one.
         await host.PostOk<AuthStatusResponse>("auth/login", new AuthLoginRequest("jan", "haslo123"), host.NewClient());
+        await host.PostOk<AuthRecoveryCodeResponse>("auth/recovery/verify", new AuthRecoveryVerifyRequest("jan", "zielony"));
 
         await host.PostOk<ApiMessageResponse>("users/delete", new UserDeleteRequest(created.Id));
         Assert.Single(await host.GetOk<List<UserSummary>>("users"));
