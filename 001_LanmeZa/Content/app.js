@@ -68,7 +68,8 @@ const Sydelin = (() => {
 
   function show(element, text, isError) {
     element.textContent = text;
-    element.className = isError ? 'message error' : 'message';
+    element.classList.add('message');
+    element.classList.toggle('error', !!isError);
   }
 
   function options(values, selected) {

@@ -109,12 +109,14 @@ internal sealed partial class StaticFileServer
     }
 
     /// <summary>
-    /// Stock, goods and purchase invoices need a licence that covers the inventory, for reads too;
-    /// writes also need a user allowed to manage the stock.
+    /// Stock, goods and purchase invoices are refused by a licence that leaves the inventory out;
+    /// a missing or expired licence (read-only) still lets them be read. Writes also need a user
+    /// allowed to manage the stock.
     /// </summary>
     private void RequireStockAccess(ApiRequest request, bool write)
     {
-        Require(_licenseService.GetStatus().CanUseInventory, "Licencja nie obejmuje magazynu albo wygasła. Aktywuj licencję, aby korzystać z magazynu.");
+        var status = _licenseService.GetStatus();
+        Require(status.CanUseInventory || !write && status.IsReadOnly, "Licencja nie obejmuje magazynu albo wygasła. Aktywuj licencję, aby korzystać z magazynu.");
         if (write)
         {
             Require(request.CurrentUser.CanManageInventory, "Nie masz uprawnienia do zarządzania magazynem.");

@@ -149,13 +149,13 @@ public sealed class InventoryTests
         await TestHost.ReadError(await host.Post("documents/delete", new FinancialDocumentDeleteRequest(document.Id), jan), HttpStatusCode.Forbidden);
         Assert.Single(await host.GetOk<List<FinancialDocument>>("documents"));
 
-        // An expired trial takes CanUseInventory away, so even the lists are refused.
+        // An expired trial keeps the lists readable and refuses writes with the licence's message.
         host.ExpireTrial();
-        Assert.False(host.License.GetStatus().CanUseInventory);
         foreach (var route in new[] { "inventory", "inventory/movements", "goods", "purchase-invoices" })
         {
-            await TestHost.ReadError(await host.Client.GetAsync("api/" + route), HttpStatusCode.Forbidden);
+            Assert.Equal(HttpStatusCode.OK, (await host.Client.GetAsync("api/" + route)).StatusCode);
         }
+        Assert.Contains("okres próbny wygasł", await TestHost.ReadError(await host.Post("inventory/save", new { name = "Kabel" }), HttpStatusCode.Forbidden));
     }
 
     private static Task<JsonElement> SaveRecord(TestHost host, string numer)
