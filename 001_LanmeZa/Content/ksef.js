@@ -121,11 +121,13 @@
     button.disabled = true;
     let count = 0;
     try {
+      // Liczone są tylko faktury nowe; dzień zakładki pobierany ponownie nie zawyża wyniku.
+      const known = new Set((await Sydelin.api('purchase-invoices')).map(i => i.id));
       // Długi zakres przychodzi partiami: kolejne wywołania idą dalej od zapisanego postępu.
       for (let round = 0; round < 50; round++) {
         Sydelin.show(message, `Pobieranie faktur z KSeF… (pobrano ${count})`);
         const result = await Sydelin.api('ksef/import', request);
-        count += result.invoices.length;
+        count += result.invoices.filter(i => !known.has(i.id)).length;
         if (result.alreadyCurrent) {
           Sydelin.show(message, 'Faktury są aktualne – ostatnie pobranie zakończyło się mniej niż 15 minut temu.');
           break;
@@ -134,6 +136,7 @@
           Sydelin.show(message, `Pobrano faktur z KSeF: ${count}.`);
           break;
         }
+        if (round === 49) Sydelin.show(message, `Pobrano faktur z KSeF: ${count}. Pozostały jeszcze faktury do pobrania – uruchom import ponownie.`);
       }
     } catch (error) {
       Sydelin.show(message, (count ? `Pobrano faktur: ${count}. ` : '') + error.message, true);

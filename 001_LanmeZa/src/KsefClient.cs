@@ -94,6 +94,12 @@ internal sealed class KsefClient
             throw new ArgumentException("Data początkowa nie może być późniejsza niż data końcowa.");
         }
 
+        // A day after today cannot be complete yet, and the checkpoint never moves back.
+        if (to > DateOnly.FromDateTime(DateTime.Today))
+        {
+            throw new ArgumentException("Data końcowa nie może być późniejsza niż dzisiejsza.");
+        }
+
         // The certificate is read before the checkpoint is started, so a missing one leaves no run behind.
         using var certificate = useCertificate ? _databaseService.LoadKsefCertificate() : null;
         var start = _databaseService.BeginKsefInvoiceSync(nip, environment, to, syncMode);
@@ -103,11 +109,13 @@ internal sealed class KsefClient
         }
 
         // The checkpoint decides where the walk starts; in "current" mode a later date from the
-        // form skips the days before it.
+        // form skips the days before it. Such a run records no progress, so the skipped days are
+        // still fetched later, and it takes its days (at most 30) in one call.
         var day = DateOnly.ParseExact(start.Checkpoint.NextFromIso, "yyyy-MM-dd", CultureInfo.InvariantCulture);
-        if (syncMode == "current" && from > day)
+        var skipping = syncMode == "current" && from > day;
+        if (skipping)
         {
-            day = from.Value;
+            day = from!.Value;
         }
 
         using var http = new HttpClient { BaseAddress = GetBaseAddress(environment), Timeout = TimeSpan.FromSeconds(60) };
@@ -122,13 +130,16 @@ internal sealed class KsefClient
 
             for (var days = 0; day <= to; day = day.AddDays(1), days++)
             {
-                if (days >= MaxDaysPerCall || received.Count >= MaxInvoicesPerCall)
+                if (days >= MaxDaysPerCall || (received.Count >= MaxInvoicesPerCall && !skipping))
                 {
                     return new KsefInvoiceImportResult(received, true);
                 }
 
                 received.AddRange(_databaseService.RecordReceivedKsefInvoices(await FetchDayAsync(http, accessToken, day, environment), currentUser));
-                _databaseService.AdvanceKsefInvoiceSync(nip, environment, day, syncMode);
+                if (!skipping)
+                {
+                    _databaseService.AdvanceKsefInvoiceSync(nip, environment, day, syncMode);
+                }
             }
 
             return new KsefInvoiceImportResult(received, false);
@@ -277,6 +288,13 @@ internal sealed class KsefClient
         static XElement? Child(XElement? parent, string name) => parent?.Elements().FirstOrDefault(element => element.Name.LocalName == name);
         static string Text(XElement? parent, params string[] path) => path.Aggregate(parent, Child)?.Value.Trim() ?? string.Empty;
         static decimal Number(string text, decimal fallback = 0m) => decimal.TryParse(text, NumberStyles.Number, CultureInfo.InvariantCulture, out var value) ? value : fallback;
+        // "zw", "np" and the like carry no tax; a line without P_12 keeps the usual 23%.
+        static decimal Rate(XElement line) => Text(line, "P_12") is { Length: > 0 } rate ? Number(rate) : 23m;
+        // A line priced gross only (P_9B) gets its net price from its net value (P_11) when the
+        // file gives one, otherwise from the gross price and the VAT rate.
+        static decimal NetPrice(XElement line) => Text(line, "P_9A") is { Length: > 0 } net ? Number(net)
+            : Text(line, "P_11") is { Length: > 0 } value && Number(Text(line, "P_8B")) > 0 ? Math.Round(Number(value) / Number(Text(line, "P_8B")), 2)
+            : Math.Round(Number(Text(line, "P_9B")) / (1 + Rate(line) / 100m), 2);
         var root = document.Root;
         var fa = Child(root, "Fa");
         return new PurchaseInvoice
@@ -297,10 +315,9 @@ internal sealed class KsefClient
                 Code = Text(line, "Indeks"),
                 Unit = Text(line, "P_8A"),
                 Quantity = Number(Text(line, "P_8B")),
-                NetPrice = Number(Text(line, "P_9A")),
+                NetPrice = NetPrice(line),
                 GrossPrice = Number(Text(line, "P_9B")),
-                // "zw", "np" and the like carry no tax; a line without P_12 keeps the usual 23%.
-                VatRate = Text(line, "P_12") is { Length: > 0 } rate ? Number(rate) : 23m
+                VatRate = Rate(line)
             }).ToList()
         };
     }

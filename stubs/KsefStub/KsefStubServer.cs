@@ -243,6 +243,12 @@ public sealed class KsefStubServer : IDisposable
     /// </summary>
     private static bool VerifySignature(XmlDocument document, XmlElement signature)
     {
+        // SignedXml knows no ecdsa-sha256 of its own; it is added unless the process has one.
+        if (CryptoConfig.CreateFromName(EcdsaSha256Description.Algorithm) is null)
+        {
+            CryptoConfig.AddAlgorithm(typeof(EcdsaSha256Description), EcdsaSha256Description.Algorithm);
+        }
+
         try
         {
             var signedXml = new SignedXml(document);
@@ -394,6 +400,27 @@ public sealed class KsefStubServer : IDisposable
     private sealed record AuthOperation(string ReferenceNumber, string Nip, string Method, int Code, string Description, DateTimeOffset StartedAt);
 
     private sealed record StoredInvoice(byte[] Bytes, string Hash, string KsefNumber, string Number, DateOnly IssueDate, string SellerNip, string SellerName, string BuyerNip, decimal GrossAmount);
+
+    /// <summary>Verifies ecdsa-sha256 signatures (r||s, as XML-DSig has them) with the certificate's EC key.</summary>
+    public sealed class EcdsaSha256Description : SignatureDescription
+    {
+        public const string Algorithm = "http://www.w3.org/2001/04/xmldsig-more#ecdsa-sha256";
+
+        public EcdsaSha256Description() => KeyAlgorithm = typeof(ECDsa).AssemblyQualifiedName;
+
+        public override HashAlgorithm CreateDigest() => SHA256.Create();
+
+        public override AsymmetricSignatureDeformatter CreateDeformatter(AsymmetricAlgorithm key) => new Deformatter((ECDsa)key);
+
+        private sealed class Deformatter(ECDsa ecdsa) : AsymmetricSignatureDeformatter
+        {
+            public override void SetKey(AsymmetricAlgorithm key) { }
+
+            public override void SetHashAlgorithm(string strName) { }
+
+            public override bool VerifySignature(byte[] rgbHash, byte[] rgbSignature) => ecdsa.VerifyHash(rgbHash, rgbSignature);
+        }
+    }
 
     private sealed class StubError(int statusCode, string message) : Exception(message)
     {

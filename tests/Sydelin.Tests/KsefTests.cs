@@ -35,15 +35,18 @@ public sealed class KsefTests : IDisposable
         Directory.Delete(_folder, true);
     }
 
-    [Fact]
-    public async Task CertificateIsSavedOutsideTheDatabaseAndSignsTheImport()
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public async Task CertificateIsSavedOutsideTheDatabaseAndSignsTheImport(bool ellipticCurve)
     {
         using var host = new TestHost();
         await host.RegisterAdmin();
-        using var rsa = RSA.Create(2048);
-        using var certificate = new CertificateRequest($"CN=Serwis Testowy, SERIALNUMBER=VATPL-{BuyerNip}", rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)
+        using AsymmetricAlgorithm key = ellipticCurve ? ECDsa.Create(ECCurve.NamedCurves.nistP256) : RSA.Create(2048);
+        var subject = $"CN=Serwis Testowy, SERIALNUMBER=VATPL-{BuyerNip}";
+        using var certificate = (key is ECDsa ec ? new CertificateRequest(subject, ec, HashAlgorithmName.SHA256) : new CertificateRequest(subject, (RSA)key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1))
             .CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddYears(1));
-        var keyPem = rsa.ExportEncryptedPkcs8PrivateKeyPem("haslo-klucza", new PbeParameters(PbeEncryptionAlgorithm.Aes256Cbc, HashAlgorithmName.SHA256, 10_000));
+        var keyPem = key.ExportEncryptedPkcs8PrivateKeyPem("haslo-klucza", new PbeParameters(PbeEncryptionAlgorithm.Aes256Cbc, HashAlgorithmName.SHA256, 10_000));
         await TestHost.ReadError(await host.Post("ksef/certificate", new KsefCertificateSaveRequest(certificate.ExportCertificatePem(), keyPem, "zle-haslo")), HttpStatusCode.BadRequest);
         await TestHost.ReadError(await Import(host, "certificate"), HttpStatusCode.BadRequest);
 
@@ -62,8 +65,11 @@ public sealed class KsefTests : IDisposable
         using var host = new TestHost();
         await host.RegisterAdmin();
         var file = WriteInvoice("FV/7/12/2026", "2026-12-10", BuyerNip, ("Bateria Li-Ion", "BAT-7", "szt.", 2m, 45.50m, "23"), ("Pasta termiczna", "", "op.", 1m, 12m, "8"));
-        WriteInvoice("FV/8/12/2026", "2026-12-11", BuyerNip, ("Taśma", "T-1", "szt.", 3m, 5m, "23"));
+        var grossPriced = WriteInvoice("FV/8/12/2026", "2026-12-11", BuyerNip, ("Taśma", "T-1", "szt.", 3m, 5m, "23"));
+        File.WriteAllText(grossPriced, File.ReadAllText(grossPriced).Replace("<P_9A>5</P_9A>", "<P_9B>6.15</P_9B>"));
         WriteInvoice("FV/9/12/2026", "2026-12-11", "1111111111", ("Cudza część", "X", "szt.", 1m, 1m, "23"));
+        // A run from a later start date records none of the days it skipped as done.
+        Assert.Equal("FV/8/12/2026", Assert.Single((await TestHost.ReadOk<KsefInvoiceImportResult>(await Import(host, from: "2026-12-11"))).Invoices).InvoiceNumber);
 
         var result = await TestHost.ReadOk<KsefInvoiceImportResult>(await Import(host));
 
@@ -75,6 +81,7 @@ public sealed class KsefTests : IDisposable
         Assert.Equal(("2026-12-10", "Hurtownia Części Sp. z o.o.", SellerNip, 124.89m), (invoice.IssueDateIso, invoice.SupplierName, invoice.SupplierNip, invoice.GrossTotal));
         Assert.Equal([("Bateria Li-Ion", "BAT-7", "szt.", 2m, 45.50m, 23m), ("Pasta termiczna", "", "op.", 1m, 12m, 8m)],
             invoice.DocumentItems.Select(line => (line.Name, line.Code, line.Unit, line.Quantity, line.NetPrice, line.VatRate)));
+        Assert.Equal(5m, result.Invoices.Single(item => item.InvoiceNumber == "FV/8/12/2026").DocumentItems[0].NetPrice);
         Assert.Contains(await host.GetOk<List<PurchaseInvoice>>("purchase-invoices"), item => item.KsefNumber == invoice.KsefNumber);
         var checkpoint = ReadCheckpoint(host);
         Assert.Equal(("2026-12-11", false), (checkpoint.CompletedThroughIso, checkpoint.InProgress));
@@ -82,6 +89,7 @@ public sealed class KsefTests : IDisposable
         var again = await TestHost.ReadOk<KsefInvoiceImportResult>(await Import(host));
         Assert.True(again.AlreadyCurrent);
         Assert.Empty(again.Invoices);
+        await TestHost.ReadError(await Import(host, to: DateTime.Today.AddDays(1).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture)), HttpStatusCode.BadRequest);
     }
 
     [Fact]
@@ -171,9 +179,9 @@ public sealed class KsefTests : IDisposable
         Assert.Equal((false, "FV/1/B"), (second.Truncated, Assert.Single(second.Invoices).InvoiceNumber));
     }
 
-    private static Task<HttpResponseMessage> Import(TestHost host, string authentication = "token", string token = Token, HttpClient? client = null)
+    private static Task<HttpResponseMessage> Import(TestHost host, string authentication = "token", string token = Token, HttpClient? client = null, string from = "", string to = "2026-12-11")
     {
-        return host.Post("ksef/import", new KsefInvoiceImportRequest(BuyerNip, authentication == "token" ? token : string.Empty, "TEST", "2026-12-10", "2026-12-11", authentication, "current"), client);
+        return host.Post("ksef/import", new KsefInvoiceImportRequest(BuyerNip, authentication == "token" ? token : string.Empty, "TEST", from, to, authentication, "current"), client);
     }
 
     private static KsefInvoiceSyncCheckpoint ReadCheckpoint(TestHost host)
