@@ -73,7 +73,7 @@ const Sydelin = (() => {
   }
 
   function options(values, selected) {
-    return (values || []).map(v => `<option${String(v).toLowerCase() === String(selected).toLowerCase() ? ' selected' : ''}>${escapeHtml(v)}</option>`).join('');
+    return (values || []).map(v => `<option${v === selected ? ' selected' : ''}>${escapeHtml(v)}</option>`).join('');
   }
 
   return { api, requireLogin, logout, print, savePdf, escapeHtml, show, options };

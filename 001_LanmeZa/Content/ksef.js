@@ -14,12 +14,12 @@
 
   const e = Sydelin.escapeHtml;
   const money = v => Number(v || 0).toLocaleString('pl-PL', { minimumFractionDigits: 2, maximumFractionDigits: 2 });
-  const today = new Date().toISOString().slice(0, 10);
+  const today = new Date().toLocaleDateString('sv-SE');
   section.innerHTML = `<h2>KSeF – faktury zakupu</h2>
     <form id="ksef-import">
       <div class="grid">
         <label>NIP firmy <input type="text" name="nip" value="${e(settings.ksefNip)}" required></label>
-        <label>Środowisko <select name="environment">${Sydelin.options(['PROD', 'DEMO', 'TEST'], settings.ksefEnvironment || 'PROD')}</select></label>
+        <label>Środowisko <select name="environment">${Sydelin.options(['PROD', 'DEMO', 'TEST'], (settings.ksefEnvironment || 'PROD').toUpperCase())}</select></label>
         <label>Uwierzytelnianie <select name="authenticationMode"><option value="token">Token KSeF</option><option value="certificate">Zapisany certyfikat</option></select></label>
         <label>Token KSeF <input type="password" name="ksefToken" autocomplete="off"></label>
         <label>Od dnia (pobieranie bieżące) <input type="date" name="from"></label>
