@@ -186,6 +186,11 @@ internal sealed partial class DatabaseService
                 settings.LastAutoBackupPath = archivePath;
                 SaveJson(_settingsPath, NormalizeSettings(settings));
             }
+            catch (Exception ex) when (string.Equals(trigger, "manual", StringComparison.OrdinalIgnoreCase))
+            {
+                // A backup the user asked for reports its failure.
+                throw new IOException("Nie wykonano kopii zapasowej: nie udało się zapisać pliku w folderze " + targetPath + ".", ex);
+            }
             catch
             {
                 // Silent startup backup must never block launching the app.

@@ -50,14 +50,7 @@ internal sealed partial class StaticFileServer
                 return _databaseService.ExportBackup(request.CurrentUser);
             }
 
-            // RunScheduledBackup swallows a failed copy, which then leaves the recorded time as it was.
-            var previousBackupAt = _databaseService.GetSettings().LastAutoBackupAtIso;
             var status = _databaseService.RunScheduledBackup("manual", request.CurrentUser);
-            if (_databaseService.GetSettings().LastAutoBackupAtIso == previousBackupAt)
-            {
-                throw new IOException("Nie wykonano kopii zapasowej: nie udało się zapisać pliku w folderze " + status.TargetPath + ".");
-            }
-
             return new BackupExportResponse(status.Message, status.LastBackupPath);
         });
         MapWrite("backup/import", request =>
