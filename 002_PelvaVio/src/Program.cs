@@ -35,9 +35,11 @@ internal static class Program
             Console.Error.WriteLine("Instalacja cicha wymaga akceptacji Regulaminu Sydelin (przełącznik /accept-terms). Niczego nie zainstalowano.");
             return 2;
         }
+        bool installed = false;
         try
         {
             InstallerEngine.Install(options, (message, percent) => Console.WriteLine("[" + percent.ToString().PadLeft(3) + "%] " + message));
+            installed = true;
             string executable = Path.Combine(options.InstallDirectory, "Sydelin.exe");
             if (options.RunAfterInstall && File.Exists(executable))
             {
@@ -47,8 +49,9 @@ internal static class Program
         }
         catch (Exception ex)
         {
-            Console.Error.WriteLine("Nie udało się zainstalować: " + ex.Message);
-            return 1;
+            // A failed start of the installed program does not make the install itself fail.
+            Console.Error.WriteLine((installed ? "Nie udało się uruchomić programu: " : "Nie udało się zainstalować: ") + ex.Message);
+            return installed ? 0 : 1;
         }
     }
 

@@ -56,9 +56,9 @@ internal sealed class SetupForm : Form
 
         Panel navigation = new Panel { Dock = DockStyle.Bottom, Height = 58, Padding = new Padding(16, 10, 16, 10), BackColor = Color.FromArgb(248, 250, 252) };
         Controls.Add(navigation);
-        // The bottom bar is brought to the front after the fill host for the same reason, so its
-        // 58 pixels are taken from the bottom before the content panel fills what remains.
-        navigation.BringToFront();
+        // The bottom bar is sent to the back, so it is docked first and its 58 pixels are taken
+        // from the bottom before the content panel fills what remains.
+        navigation.SendToBack();
 
         // Right-to-left flow means the first button added sits at the far right, so the visual
         // order is Back, Cancel, Next even though Next is added first.
@@ -71,6 +71,8 @@ internal sealed class SetupForm : Form
 
         _cancelButton = new Button { Text = "Anuluj", Width = 100, Height = 34 };
         _cancelButton.Click += (_, _) => Close();
+        // The close box and Alt+F4 are refused while the install runs, as Anuluj is then disabled.
+        FormClosing += (_, e) => e.Cancel = !_cancelButton.Enabled && !_installed;
         buttons.Controls.Add(_cancelButton);
 
         _backButton = new Button { Text = "Wstecz", Width = 100, Height = 34 };
@@ -344,7 +346,8 @@ internal sealed class SetupForm : Form
 
     private Panel CreatePage()
     {
-        return new Panel { BackColor = Color.White };
+        // Pages scroll when the window is too low for their fixed-position controls.
+        return new Panel { BackColor = Color.White, AutoScroll = true };
     }
 
     private void AddHeading(Control page, string titleText, string subtitleText)
@@ -482,12 +485,13 @@ internal sealed class SetupForm : Form
         }
         catch (Exception ex)
         {
-            // On failure _installed stays false and all buttons are re-enabled, so the user can
-            // change options and press Instaluj again.
-            _cancelButton.Enabled = true;
+            // On a failed install _installed stays false and all buttons are re-enabled, so the
+            // user can change options and press Instaluj again. A failed start of the installed
+            // program leaves the finished wizard as it is.
+            _cancelButton.Enabled = !_installed;
             _nextButton.Enabled = true;
-            _backButton.Enabled = true;
-            MessageBox.Show(this, ex.Message, "Nie udało się zainstalować", MessageBoxButtons.OK, MessageBoxIcon.Error);
+            _backButton.Enabled = !_installed;
+            MessageBox.Show(this, ex.Message, _installed ? "Nie udało się uruchomić programu" : "Nie udało się zainstalować", MessageBoxButtons.OK, MessageBoxIcon.Error);
         }
     }
 

@@ -90,12 +90,25 @@ public sealed class InstallerTests : IDisposable
         Assert.False(File.Exists(DesktopShortcut) || File.Exists(StartMenuShortcut));
     }
 
+    [Fact]
+    public void WizardAtItsMinimumSizeScrollsTheTermsCheckboxAboveTheButtonBar()
+    {
+        var probe = Path.Combine(RepoRoot, "tests", "InstallerLayoutProbe", "bin", Configuration, "net48", "InstallerLayoutProbe.exe");
+        var (code, output) = Run("xvfb-run", "-a", "mono", probe, Path.Combine(RepoRoot, "002_PelvaVio", "bin", Configuration, "net48", "PelvaVio.exe"));
+
+        Assert.True(code == 0, output);
+        var parts = output.Split('\n', StringSplitOptions.RemoveEmptyEntries).Select(line => line.Split(' ')).ToDictionary(part => part[0], part => part.Skip(1).Select(int.Parse).ToArray());
+        Assert.True(parts["Terms"][1] <= parts["Bottom"][0], output);
+    }
+
     public void Dispose() => Directory.Delete(_root, true);
 
-    private (int ExitCode, string Output) Install(params string[] args)
+    private (int ExitCode, string Output) Install(params string[] args) =>
+        Run("mono", [Path.Combine(RepoRoot, "002_PelvaVio", "bin", Configuration, "net48", "PelvaVio.exe"), .. args]);
+
+    private (int ExitCode, string Output) Run(string program, params string[] args)
     {
-        var info = new ProcessStartInfo("mono") { RedirectStandardOutput = true, RedirectStandardError = true };
-        info.ArgumentList.Add(Path.Combine(RepoRoot, "002_PelvaVio", "bin", Configuration, "net48", "PelvaVio.exe"));
+        var info = new ProcessStartInfo(program) { RedirectStandardOutput = true, RedirectStandardError = true };
         args.ToList().ForEach(info.ArgumentList.Add);
         foreach (var name in info.Environment.Keys.Where(key => key.StartsWith("XDG_") || key == "DISPLAY").ToList())
         {
@@ -108,7 +121,7 @@ public sealed class InstallerTests : IDisposable
         using var process = Process.Start(info)!;
         var error = process.StandardError.ReadToEndAsync();
         var output = process.StandardOutput.ReadToEnd();
-        Assert.True(process.WaitForExit(60_000), "installer did not finish");
+        Assert.True(process.WaitForExit(60_000), program + " did not finish");
         return (process.ExitCode, output + error.Result);
     }
 
