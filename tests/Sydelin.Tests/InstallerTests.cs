@@ -11,6 +11,7 @@ public sealed class InstallerTests : IDisposable
 {
     private static readonly string Configuration = new DirectoryInfo(AppContext.BaseDirectory).Parent!.Name;
     private static readonly string RepoRoot = FindRepoRoot();
+    private static readonly string InstallerExe = Path.Combine(RepoRoot, "002_PelvaVio", "bin", Configuration, "net48", "PelvaVio.exe");
     private readonly string _root = Directory.CreateTempSubdirectory("pelvavio-").FullName;
 
     private string AppDir => Path.Combine(_root, "app");
@@ -94,7 +95,7 @@ public sealed class InstallerTests : IDisposable
     public void WizardAtItsMinimumSizeScrollsTheTermsCheckboxAboveTheButtonBar()
     {
         var probe = Path.Combine(RepoRoot, "tests", "InstallerLayoutProbe", "bin", Configuration, "net48", "InstallerLayoutProbe.exe");
-        var (code, output) = Run("xvfb-run", "-a", "mono", probe, Path.Combine(RepoRoot, "002_PelvaVio", "bin", Configuration, "net48", "PelvaVio.exe"));
+        var (code, output) = Run("xvfb-run", "-a", "mono", probe, InstallerExe);
 
         Assert.True(code == 0, output);
         var parts = output.Split('\n', StringSplitOptions.RemoveEmptyEntries).Select(line => line.Split(' ')).ToDictionary(part => part[0], part => part.Skip(1).Select(int.Parse).ToArray());
@@ -104,7 +105,7 @@ public sealed class InstallerTests : IDisposable
     public void Dispose() => Directory.Delete(_root, true);
 
     private (int ExitCode, string Output) Install(params string[] args) =>
-        Run("mono", [Path.Combine(RepoRoot, "002_PelvaVio", "bin", Configuration, "net48", "PelvaVio.exe"), .. args]);
+        Run("mono", [InstallerExe, .. args]);
 
     private (int ExitCode, string Output) Run(string program, params string[] args)
     {
