@@ -4,14 +4,14 @@ using System.Runtime.Loader;
 namespace Sydelin.Tests;
 
 /// <summary>
-/// Runs the built installer (002_PelvaVio) under Mono as a user would, with HOME and Mono's
+/// Runs the built installer (PelvaVio) under Mono as a user would, with HOME and Mono's
 /// machine registry in a temporary folder and no display, so silent mode must not open a window.
 /// </summary>
 public sealed class InstallerTests : IDisposable
 {
     private static readonly string Configuration = new DirectoryInfo(AppContext.BaseDirectory).Parent!.Name;
     private static readonly string RepoRoot = FindRepoRoot();
-    private static readonly string InstallerExe = Path.Combine(RepoRoot, "002_PelvaVio", "bin", Configuration, "net48", "PelvaVio.exe");
+    private static readonly string InstallerExe = Path.Combine(RepoRoot, "PelvaVio", "bin", Configuration, "net48", "PelvaVio.exe");
     private readonly string _root = Directory.CreateTempSubdirectory("pelvavio-").FullName;
 
     private string AppDir => Path.Combine(_root, "app");
@@ -129,7 +129,7 @@ public sealed class InstallerTests : IDisposable
     private static string FindRepoRoot()
     {
         var directory = new DirectoryInfo(AppContext.BaseDirectory);
-        while (!Directory.Exists(Path.Combine(directory.FullName, "002_PelvaVio")))
+        while (!Directory.Exists(Path.Combine(directory.FullName, "PelvaVio")))
         {
             directory = directory.Parent!;
         }
