@@ -1,11 +1,3 @@
-// Plik: app/Backend/Api.cs
-using System.IO.Compression;
-using System.Net.Sockets;
-using System.Security.Cryptography;
-using System.Text.Json;
-using Microsoft.Win32;
-using QRCoder;
-
 namespace LanmeZa;
 
 internal sealed record ApiMessageResponse(string Message);

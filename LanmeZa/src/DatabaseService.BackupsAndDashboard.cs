@@ -1,11 +1,6 @@
-using System;
-using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.IO.Compression;
-using System.Linq;
-using System.Text.Json;
-using System.Text.Json.Nodes;
 
 namespace LanmeZa;
 

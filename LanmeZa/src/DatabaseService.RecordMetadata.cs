@@ -1,8 +1,6 @@
 using System.Data;
 using System.Globalization;
 using System.IO;
-using System.IO.Compression;
-using System.Text.Json;
 
 namespace LanmeZa;
 

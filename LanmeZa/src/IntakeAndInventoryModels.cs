@@ -1,38 +1,4 @@
-#pragma warning disable CA1416
-
-using System;
-using System.Collections.Generic;
-using System.IO;
-using System.IO.Compression;
-using System.Net.Http;
-using System.Net.Sockets;
-using System.Security.Cryptography;
-using System.Security.Cryptography.Xml;
-using System.Text.Encodings.Web;
-using System.Text.Json;
 using System.Text.Json.Serialization;
-using System.Windows;
-using System.Windows.Controls;
-using Microsoft.Web.WebView2.Core;
-using Microsoft.Win32;
-using Path = System.IO.Path;
-using File = System.IO.File;
-using Directory = System.IO.Directory;
-using Application = System.Windows.Application;
-using MessageBox = System.Windows.MessageBox;
-using Button = System.Windows.Controls.Button;
-using Panel = System.Windows.Controls.Panel;
-using TextBox = System.Windows.Controls.TextBox;
-using WpfBrush = System.Windows.Media.Brush;
-using WpfBrushes = System.Windows.Media.Brushes;
-using WpfColor = System.Windows.Media.Color;
-using WpfColorConverter = System.Windows.Media.ColorConverter;
-using WpfMessageBoxButton = System.Windows.MessageBoxButton;
-using WpfMessageBoxImage = System.Windows.MessageBoxImage;
-using WpfMessageBoxResult = System.Windows.MessageBoxResult;
-using WpfPoint = System.Windows.Point;
-using System.Xml.XPath;
-using System.Security.Cryptography.X509Certificates;
 
 namespace LanmeZa;
 

@@ -1,20 +1,3 @@
-using System.IO.Compression;
-using System.Collections.Concurrent;
-using System.IO.Pipes;
-using System.Net.Http;
-using System.Runtime.Versioning;
-using System.Security;
-using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
-using System.Security.Principal;
-using System.Text.Json;
-using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Controls.Primitives;
-using System.Windows.Threading;
-using Microsoft.Web.WebView2.Core;
-using Microsoft.Web.WebView2.Wpf;
-
 namespace LanmeZa
 {
 /// <summary>

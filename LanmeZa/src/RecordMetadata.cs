@@ -1,9 +1,3 @@
-using System.Collections.Generic;
-using System.Security.Cryptography;
-using System.Text.Json;
-using System.Windows;
-using System.Windows.Controls;
-
 namespace LanmeZa
 {
 internal sealed class RecordMetadata

@@ -1,19 +1,9 @@
 using Microsoft.Win32;
-using System;
-using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
-using System.IO.Compression;
-using System.Security.Cryptography;
-using System.Text;
 using System.Text.Json;
-using System.Threading.Tasks;
 using System.Windows;
-using System.Net.Http;
-using System.Security.Cryptography.Xml;
 using Microsoft.Web.WebView2.Core;
-using QRCoder;
-using WpfApplication = System.Windows.Application;
 
 namespace LanmeZa;
 

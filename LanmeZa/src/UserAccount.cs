@@ -1,14 +1,5 @@
-using System.Drawing.Imaging;
-using System.Drawing.Printing;
 using System.Windows;
-using System.IO.Compression;
-using System.Runtime.CompilerServices;
-using System.Security.Cryptography.Xml;
-using Forms = System.Windows.Forms;
 using Microsoft.Web.WebView2.Core;
-using System.Buffers;
-using System.Text.Json.Serialization.Metadata;
-using QRCoder;
 
 namespace LanmeZa;
 
