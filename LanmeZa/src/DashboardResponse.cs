@@ -9,7 +9,7 @@ internal sealed class DashboardResponse
     public int LowStockCount { get; set; }
     public int PlannedTodayCount { get; set; }
     /// <summary>
-    /// Both collections start non-null, so an empty dashboard serialises as empty objects and lists
+    /// Both properties start non-null, so an empty dashboard serialises as empty objects and lists
     /// rather than null.
     /// </summary>
     public BackupStatusResponse BackupStatus { get; set; } = new();

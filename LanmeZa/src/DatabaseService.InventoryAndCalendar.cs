@@ -306,7 +306,7 @@ internal sealed partial class DatabaseService
         var type = (request.DocumentType ?? string.Empty).Trim().ToUpperInvariant();
         if (type is not ("KP" or "WZ")) throw new ArgumentException("Wybierz sprzedaż KP albo wydanie WZ.");
         if (string.IsNullOrWhiteSpace(request.Counterparty)) throw new ArgumentException(type == "KP" ? "Wpisz, od kogo przyjęto płatność." : "Wpisz odbiorcę wydania.");
-        // Quantity must be in (0, 100000000]. The price is checked in the same range further down.
+        // Quantity must be in (0, 100000000]. The price, checked further down, may also be 0.
         if (request.Quantity <= 0 || request.Quantity > 100000000) throw new ArgumentException("Podaj prawidłową ilość towaru.");
         lock (_syncRoot)
         {

@@ -332,9 +332,8 @@ internal sealed partial class DatabaseService
                 var lines = item.lines;
                 var invoiceNumber = invoice.InvoiceNumber.Trim();
                 var supplierNip = invoice.SupplierNip?.Trim() ?? string.Empty;
-                // A stored invoice matches by KSeF number when the incoming one has a KSeF number.
-                // Otherwise it matches by invoice number together with supplier NIP, both compared
-                // case-insensitively.
+                // A stored invoice matches by KSeF number when the incoming one has a KSeF number,
+                // or by invoice number together with supplier NIP, all compared case-insensitively.
                 var existing = invoices.FirstOrDefault(record =>
                     (!string.IsNullOrWhiteSpace(invoice.KsefNumber) &&
                      string.Equals(record.KsefNumber, invoice.KsefNumber, StringComparison.OrdinalIgnoreCase)) ||
@@ -374,7 +373,7 @@ internal sealed partial class DatabaseService
 
                 // A null incoming value keeps the stored one. An empty string, however, overwrites
                 // it, except for the hash and the environment, which are replaced only when
-                // non-blank.
+                // non-blank. The supplier NIP is always replaced (null becomes empty).
                 existing.KsefNumber = invoice.KsefNumber?.Trim() ?? existing.KsefNumber;
                 if (!string.IsNullOrWhiteSpace(invoice.InvoiceHash))
                 {
@@ -409,8 +408,8 @@ internal sealed partial class DatabaseService
     {
         lock (_syncRoot)
         {
-            // Documents are sorted newest first by creation time, then by document date. Records
-            // where neither can be parsed sort last.
+            // Documents are sorted newest first by creation time, or by document date when the
+            // creation time cannot be parsed. Records where neither can be parsed sort last.
             return (LoadJson<List<FinancialDocument>>(_financialDocumentsPath) ?? new List<FinancialDocument>())
                 .OrderByDescending(item => ParseIsoDate(item.CreatedAtIso) ?? ParseIsoDate(item.DateIso) ?? DateTime.MinValue)
                 .ToList();

@@ -60,8 +60,8 @@ internal sealed partial class DatabaseService
             }
             catch
             {
-                // Yield cannot sit inside a try with a catch, so the record is built here and
-                // returned after the block.
+                // Yield cannot sit inside a try with a catch, so the record is built in the try
+                // above and yielded after it.
                 continue;
             }
 

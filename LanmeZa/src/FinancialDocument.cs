@@ -16,8 +16,8 @@ internal sealed class FinancialDocumentLine
 }
 
 /// <summary>
-/// A sales or receipt document. Amount and AmountInWords are stored separately from Items, so
-/// nothing here keeps them in step.
+/// A cash (KP, KW) or goods issue (WZ) document. Amount and AmountInWords are stored separately
+/// from Items, so nothing here keeps them in step.
 /// </summary>
 internal sealed class FinancialDocument
 {

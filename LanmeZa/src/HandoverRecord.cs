@@ -24,7 +24,8 @@ internal sealed class HandoverRecord
     public string Wystawil { get; init; } = string.Empty;
     public string DataZakonczenia { get; init; } = string.Empty;
     /// <summary>
-    /// Used only for ordering records.
+    /// Handover date, or the file's write time; orders the records and stands in for a missing
+    /// status-change date.
     /// </summary>
     public DateTime SortDate { get; init; }
 }

@@ -107,7 +107,8 @@ internal sealed class InventoryItem
     /// </summary>
     public bool LowStock => Quantity <= MinQuantity;
     /// <summary>
-    /// Derived values are excluded from JSON so the stored file keeps only the entered prices.
+    /// The derived price and margins are excluded from JSON so the stored file keeps only the
+    /// entered prices.
     /// </summary>
     [JsonIgnore]
     public decimal EffectiveGrossPrice
@@ -121,7 +122,7 @@ internal sealed class InventoryItem
             // equal the full sale price.
             if (NetPrice <= 0) return 0;
             // Net times (1 + rate/100), rounded to two decimals with banker's rounding by default;
-            // for example net 100.00 at 23% gives 123.00, and net 10.05 at 8% gives 10.854, stored
+            // for example net 100.00 at 23% gives 123.00, and net 10.05 at 8% gives 10.854, returned
             // as 10.85.
             return Math.Round(NetPrice * (1 + (VatRate / 100m)), 2);
         }

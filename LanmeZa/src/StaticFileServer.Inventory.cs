@@ -7,8 +7,8 @@ internal sealed partial class StaticFileServer
 {
     private void MapInventoryRoutes()
     {
-        // Stock: the list carries the derived gross price, margin and low-stock mark, which the
-        // stored item leaves out of its JSON.
+        // Stock: the list carries the derived gross price and margins, which the stored item
+        // leaves out of its JSON.
         MapGet("inventory", request =>
         {
             RequireStockAccess(request, write: false);

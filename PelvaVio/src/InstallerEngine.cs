@@ -13,7 +13,7 @@ internal static class InstallerEngine
 {
     public const string DefaultsFileName = "install-defaults.json";
 
-    /// <summary>Where the WebView2 bootstrapper is downloaded from unless this variable names another address.</summary>
+    /// <summary>Environment variable that can name another address to download the WebView2 bootstrapper from.</summary>
     public const string BootstrapperUrlVariable = "SYDELIN_WEBVIEW2_URL";
 
     private const string BootstrapperFileName = "MicrosoftEdgeWebview2Setup.exe";
