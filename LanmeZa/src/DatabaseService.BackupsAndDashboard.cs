@@ -382,14 +382,14 @@ internal sealed partial class DatabaseService
         // checkpoint.
         var normalizedNip = new string((nip ?? string.Empty).Where(char.IsDigit).ToArray());
         var normalizedEnvironment = string.IsNullOrWhiteSpace(environment) ? "PROD" : environment.Trim().ToUpperInvariant();
-        var currentQueryCheckpoint = string.Equals(syncMode, "current", StringComparison.OrdinalIgnoreCase);
+        var currentMode = string.Equals(syncMode, "current", StringComparison.OrdinalIgnoreCase);
         // History and current runs keep separate checkpoints. The current-mode key gets a
         // "|CURRENT" suffix so its shorter window never overwrites history progress.
-        var key = currentQueryCheckpoint
+        var key = currentMode
             ? normalizedNip + "|" + normalizedEnvironment + "|CURRENT"
             : normalizedNip + "|" + normalizedEnvironment;
         var earliestSupportedKsefDate = new DateOnly(2022, 1, 1);
-        var earliestQueryTargetThrough = currentQueryCheckpoint
+        var lookbackFloor = currentMode
             ? MaxDate(earliestSupportedKsefDate, targetThrough.AddDays(-30))
             : earliestSupportedKsefDate;
 
@@ -397,7 +397,7 @@ internal sealed partial class DatabaseService
         {
             var allCheckpoints = LoadJson<Dictionary<string, KsefInvoiceSyncCheckpoint>>(_ksefInvoiceSyncPath)
                 ?? new Dictionary<string, KsefInvoiceSyncCheckpoint>(StringComparer.OrdinalIgnoreCase);
-            var repairDate = currentQueryCheckpoint
+            var repairDate = currentMode
                 ? null
                 : FindEarliestKsefInvoiceMissingQrData(normalizedEnvironment, targetThrough);
             var rateLimitedKey = normalizedNip + "|" + normalizedEnvironment + "|RATE_LIMIT";
@@ -438,16 +438,16 @@ internal sealed partial class DatabaseService
                     wait);
             }
 
-            // An interrupted run is resumed, not restarted. Its NextFromIso is only moved earlier,
-            // either to the lookback floor in current mode or to the repair date in history mode.
-            // A later date is never moved forward.
+            // An interrupted run is resumed, not restarted. Its NextFromIso moves only in two cases:
+            // in current mode a date before the lookback floor is raised to the floor, and in
+            // history mode an earlier repair date pulls it back.
             if (checkpoint.InProgress && DateOnly.TryParseExact(checkpoint.NextFromIso, "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out _))
             {
-                if (currentQueryCheckpoint
+                if (currentMode
                     && DateOnly.TryParseExact(checkpoint.NextFromIso, "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out var activeCalendarStart)
-                    && activeCalendarStart < earliestQueryTargetThrough)
+                    && activeCalendarStart < lookbackFloor)
                 {
-                    checkpoint.NextFromIso = earliestQueryTargetThrough.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
+                    checkpoint.NextFromIso = lookbackFloor.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
                     checkpoint.TargetThroughIso = targetThrough.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
                     SaveJson(_ksefInvoiceSyncPath, allCheckpoints);
                 }
@@ -480,10 +480,10 @@ internal sealed partial class DatabaseService
             // starts at the lookback floor.
             var startDate = DateOnly.TryParseExact(checkpoint.CompletedThroughIso, "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out var completedThrough)
                 ? completedThrough.AddDays(-1)
-                : earliestQueryTargetThrough;
-            if (startDate < earliestQueryTargetThrough)
+                : lookbackFloor;
+            if (startDate < lookbackFloor)
             {
-                startDate = earliestQueryTargetThrough;
+                startDate = lookbackFloor;
             }
 
             // Stored KSeF invoices that lack a valid hash, a 10-digit supplier NIP or an issue

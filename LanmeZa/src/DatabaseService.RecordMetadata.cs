@@ -32,7 +32,7 @@ internal sealed partial class DatabaseService
 
             // Tables are matched case-insensitively by id, so saving with an unknown id creates a
             // new table instead of failing.
-            var table = tables.FirstOrDefault(table => string.Equals(table.Id, id, StringComparison.OrdinalIgnoreCase));
+            var table = tables.FirstOrDefault(item => string.Equals(item.Id, id, StringComparison.OrdinalIgnoreCase));
             if (table is null)
             {
                 table = new CustomTableDefinition
@@ -203,7 +203,7 @@ internal sealed partial class DatabaseService
         var email = intake?.Email ?? handover?.Email ?? string.Empty;
         var dataPrzyjecia = intake?.DataPrzyjecia ?? string.Empty;
         var dataZakonczenia = handover?.DataZakonczenia ?? string.Empty;
-        var deviceTypeFinal = intake?.TypSprzetu ?? handover?.TypSprzetu ?? string.Empty;
+        var deviceType = intake?.TypSprzetu ?? handover?.TypSprzetu ?? string.Empty;
         var producent = intake?.Producent ?? string.Empty;
         var model = intake?.Model ?? string.Empty;
         var serialNumber = intake?.NumerSeryjny ?? string.Empty;
@@ -231,7 +231,7 @@ internal sealed partial class DatabaseService
             Email = email,
             DataPrzyjecia = dataPrzyjecia,
             DataZakonczenia = dataZakonczenia,
-            TypSprzetu = deviceTypeFinal,
+            TypSprzetu = deviceType,
             Producent = producent,
             Model = model,
             NumerSeryjny = serialNumber,
@@ -345,7 +345,7 @@ internal sealed partial class DatabaseService
             metadata.PlannedAtIso = request.PlannedAtIso?.Trim() ?? string.Empty;
             metadata.DeviceFields = request.DeviceFields ?? new Dictionary<string, string>();
             // A history entry is added on every save, even when nothing changed.
-            AddHistory(metadata, currentUser, "Zaktualizowano opis wewnętrzny", string.Empty, metadata.Tag ?? string.Empty, metadata.InternalNote ?? string.Empty);
+            AddHistory(metadata, currentUser, "Zaktualizowano opis wewnętrzny", string.Empty, metadata.Tag, metadata.InternalNote);
             SaveMetadata(metadata);
             SaveUserRecordPrivateNote(request.NumerZlecenia, request.PrivateNote ?? string.Empty, currentUser);
             // The cache is invalidated before GetRecord so the returned summary reflects the

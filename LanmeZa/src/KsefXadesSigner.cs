@@ -47,8 +47,8 @@ public static class KsefXadesSigner
 
         // Both keys are requested; RSA wins when present, and ECDSA is used only otherwise, with
         // the signature method switched to match.
-        using var rsa = RSACertificateExtensions.GetRSAPrivateKey(certificate);
-        using var ecdsa = ECDsaCertificateExtensions.GetECDsaPrivateKey(certificate);
+        using var rsa = certificate.GetRSAPrivateKey();
+        using var ecdsa = certificate.GetECDsaPrivateKey();
         if (rsa is null && ecdsa is null) throw new InvalidOperationException("Nieobsługiwany typ klucza prywatnego w pliku .key.");
 
         var signedXml = new SignedXmlWithDataObjects(document);
@@ -124,8 +124,8 @@ public static class KsefXadesSigner
 
         /// <summary>
         /// Base lookup only searches the document, and the XAdES object is not in the document
-        /// until ComputeSignature appends it, so the "#SignedProperties" reference must be resolved
-        /// from the held data objects.
+        /// while ComputeSignature runs (Sign appends the signature afterwards), so the
+        /// "#SignedProperties" reference must be resolved from the held data objects.
         /// </summary>
         public override XmlElement? GetIdElement(XmlDocument document, string idValue)
         {

@@ -85,12 +85,12 @@ public partial class MainWindow : Window
         {
             if (!args.IsSuccess)
             {
-                var document = Browser.Source?.ToString() ?? "nieznany adres";
+                var address = Browser.Source?.ToString() ?? "nieznany adres";
                 MessageBox.Show(this,
                     "Nie udało się załadować widoku programu." + Environment.NewLine +
                     "Status WebView2: " + args.WebErrorStatus +
                     Environment.NewLine +
-                    "Adres: " + document,
+                    "Adres: " + address,
                     "Sydelin",
                     MessageBoxButton.OK,
                     MessageBoxImage.Error);

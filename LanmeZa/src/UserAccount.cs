@@ -114,7 +114,7 @@ internal sealed class WebViewHostWindow : Window
         Content = grid;
     }
 
-    public async System.Threading.Tasks.Task EnsureInitializedAsync()
+    public async Task EnsureInitializedAsync()
     {
         if (_initialized)
         {

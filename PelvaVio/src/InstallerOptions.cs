@@ -39,10 +39,10 @@ internal sealed class InstallerOptions
         var localAppData = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
         var baseDir = Path.Combine(localAppData, "Programs");
 
-        var newDir = Path.Combine(baseDir, "Formularze Serwisowe");
+        var legacyDir = Path.Combine(baseDir, "Formularze Serwisowe");
         // The "Formularze Serwisowe" folder is used only if it already exists. Otherwise the
         // default is the "Sydelin" folder under Programs.
-        InstallDirectory = Directory.Exists(newDir) ? newDir : Path.Combine(baseDir, "Sydelin");
+        InstallDirectory = Directory.Exists(legacyDir) ? legacyDir : Path.Combine(baseDir, "Sydelin");
         BackupDriveLabel = "SYDELIN_BACKUP";
         BackupSchedule = "daily-close";
         BackupWarningDays = 3;

@@ -169,14 +169,14 @@ internal sealed class SetupForm : Form
         dependency.Size = new Size(720, 62);
         page.Controls.Add(dependency);
 
-        Button repairWebViewButton = new()
+        Button dotNetRuntimeButton = new()
         {
             Text = "Runtime .NET jest wbudowany",
             Location = new Point(4, 320),
             Size = new Size(238, 34),
             Enabled = false
         };
-        page.Controls.Add(repairWebViewButton);
+        page.Controls.Add(dotNetRuntimeButton);
         return page;
     }
 
@@ -469,8 +469,8 @@ internal sealed class SetupForm : Form
             _progressLabel.Text = "Instalacja zakończona. Przyszłe wersje można instalować w tym samym folderze jako aktualizację.";
             _nextButton.Text = "Zakończ";
             _nextButton.Enabled = true;
-            // The launch happens only after _installed is set, so a missing executable just skips
-            // the start and the form still finishes normally.
+            // The launch happens only after _installed is set, so a failed start is reported as
+            // such and the wizard stays finished; a missing executable just skips the start.
             if (_options.RunAfterInstall)
             {
                 string executablePath = Path.Combine(_options.InstallDirectory, "Sydelin.exe");
