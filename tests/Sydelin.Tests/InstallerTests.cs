@@ -96,6 +96,11 @@ public sealed class InstallerTests : IDisposable
     {
         var probe = Path.Combine(RepoRoot, "tests", "InstallerLayoutProbe", "bin", Configuration, "net48", "InstallerLayoutProbe.exe");
         var (code, output) = Run("xvfb-run", "-a", "mono", probe, InstallerExe);
+        // On a busy machine Mono now and then cannot open the new Xvfb display; a fresh one is tried.
+        for (var retry = 0; retry < 4 && output.Contains("Could not open display"); retry++)
+        {
+            (code, output) = Run("xvfb-run", "-a", "mono", probe, InstallerExe);
+        }
 
         Assert.True(code == 0, output);
         var parts = output.Split('\n', StringSplitOptions.RemoveEmptyEntries).Select(line => line.Split(' ')).ToDictionary(part => part[0], part => part.Skip(1).Select(int.Parse).ToArray());
